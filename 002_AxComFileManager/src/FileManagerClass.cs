@@ -173,13 +173,28 @@ namespace AxComFileManager
         }
 
         /// <summary>
-        /// Size of the file located in the source server. Always returns 0.
+        /// Size of the file located in the source server, asked for by a HEAD request.
         /// </summary>
         /// <param name="path">File path which size is wanted to be known.</param>
-        /// <returns>Zero.</returns>
+        /// <returns>The Content-Length of the file specified in the path.</returns>
         public long GetUrlFileSize(string path)
         {
             long result = 0;
+
+            try
+            {
+                WebRequest request = WebRequest.Create(path);
+                request.Method = "HEAD";
+                request.Timeout = Timeout;
+                using (WebResponse response = request.GetResponse())
+                {
+                    result = response.ContentLength;
+                }
+            }
+            catch (Exception exc)
+            {
+                HandleException(exc);
+            }
 
             return result;
         }
