@@ -118,7 +118,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GetLocalFileSizeAndThrowsForAMissingFile()
+        public void GetLocalFileSizeGivesTheLengthAndThrowsForAMissingFile()
         {
             Assert.Equal(21, manager.GetLocalFileSize(LocalFile("report.txt")));
             AssertThrowsAndLogs(() => manager.GetLocalFileSize(Path.Combine(local, "missing.txt")));
