@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Tests
@@ -75,13 +76,49 @@ namespace Tests
             Assert.Contains("\t" + expected.Message, log);
         }
 
+        private static void Main(params string[] arguments)
+        {
+            Uploader.GetType("Renlaza.VideoUploader.Entry").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { arguments });
+        }
+
+        [Fact]
+        public void LogThatCannotBeOpenedStillMovesTheFiles()
+        {
+            string destination = NewFolder();
+            File.WriteAllText("a.avi", "a");
+            Directory.CreateDirectory("Renlaza.VideoUploader.log");
+            try
+            {
+                Exception error = null;
+                Thread run = new Thread(() => error = Record.Exception(() => Main(destination)));
+                run.SetApartmentState(ApartmentState.STA);
+                run.Start();
+                // The message box that tells of the log waits for its OK, as a user gives it.
+                while (!run.Join(200))
+                {
+                    foreach (Form box in Application.OpenForms)
+                    {
+                        box.BeginInvoke(new Action(box.Close));
+                    }
+                }
+                Assert.Null(error);
+                Assert.Equal("a", File.ReadAllText(Path.Combine(destination, "a.avi")));
+                Assert.False(File.Exists("a.avi"));
+            }
+            finally
+            {
+                File.Delete("a.avi");
+                Directory.Delete("Renlaza.VideoUploader.log");
+            }
+        }
+
         [Fact]
         public void SecondInstanceReturnsAtOnceWithoutLog()
         {
             using (Mutex mutex = new Mutex(true, "536f5ed7-d3ba-47a2-a05e-c6652a952fa8"))
             {
                 Stopwatch sw = Stopwatch.StartNew();
-                Uploader.GetType("Renlaza.VideoUploader.Entry").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                Main();
 
                 Assert.True(sw.ElapsedMilliseconds < 2000);
                 Assert.False(File.Exists("Renlaza.VideoUploader.log"));

@@ -57,14 +57,14 @@ namespace Renlaza.VideoUploader {
                     // reruns never overwrite.
                     if (!File.Exists(path + "/" + Path.GetFileName(fileList[i]))) {
                         File.Copy(fileList[i], path + "/" + Path.GetFileName(fileList[i]));
-                        twLog.WriteLine(DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss.ffff") + "\tCopied file " + fileList[i] + " to " + path);
+                        twLog?.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ffff") + "\tCopied file " + fileList[i] + " to " + path);
                         // Deletion happens only after a successful copy, so a failed copy leaves
                         // the local file in place.
                         File.Delete(Path.GetFileName(fileList[i]));
-                        twLog.WriteLine(DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss.ffff") + "\tDeleted file " + fileList[i] + " from local computer");
+                        twLog?.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ffff") + "\tDeleted file " + fileList[i] + " from local computer");
                     }
                 } catch (Exception ex) {
-                    twLog.WriteLine(DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss.ffff") + "\t" + ex.Message);
+                    twLog?.WriteLine(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.ffff") + "\t" + ex.Message);
                 }
             }
             try {
@@ -74,6 +74,7 @@ namespace Renlaza.VideoUploader {
             } catch (Exception ex) {
                 MessageBox.Show(ex.Message);
             }
+            GC.KeepAlive(mutex);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Runtime.ExceptionServices;
 
 namespace AxComFileManager
 {
@@ -386,7 +387,7 @@ namespace AxComFileManager
 
             WriteMessage(sb.ToString());
 
-            throw exc;
+            ExceptionDispatchInfo.Capture(exc).Throw();
         }
 
         private void WriteMessage(string message)
