@@ -35,7 +35,7 @@ namespace AxComFileManager
         }
 
         /// <summary>
-        /// Time (ms?) which the Web Client will wait in order to get response.
+        /// Time in milliseconds which the Web Client will wait in order to get response.
         /// </summary> 
         public int Timeout
         {
@@ -394,26 +394,26 @@ namespace AxComFileManager
         {
             try
             {
-                string nSpecLogFile = "AxComFileManager.log";
+                string logFile = "AxComFileManager.log";
 
-                if (File.Exists(nSpecLogFile))
+                if (File.Exists(logFile))
                 {
                     // check file size
-                    FileInfo cFileInfo = new FileInfo(nSpecLogFile);
+                    FileInfo cFileInfo = new FileInfo(logFile);
 
                     if (cFileInfo.Length > 1024 * 1024)
                     {
-                        File.Delete(nSpecLogFile);
+                        File.Delete(logFile);
                     }
                 }
 
-                using (StreamWriter streamWrtitter = new StreamWriter(nSpecLogFile, true))
+                using (StreamWriter streamWriter = new StreamWriter(logFile, true))
                 {
                     // display to console
                     Trace.Write(message);
                     // write to file
-                    streamWrtitter.Write(string.Format("[{0}] - ", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")));
-                    streamWrtitter.WriteLine(message);
+                    streamWriter.Write(string.Format("[{0}] - ", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")));
+                    streamWriter.WriteLine(message);
                 }
             }
             catch (Exception e)
